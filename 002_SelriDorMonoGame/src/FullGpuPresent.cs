@@ -1,0 +1,36 @@
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Runtime.Versioning;
+using Avalonia;
+using Avalonia.Media;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace SelriDor.MonoGame;
+
+/// <summary>A fully rendered CPU frame handed from renderer to Avalonia.</summary>
+internal sealed record CpuPresentFrame(byte[] Buffer, PixelSize Size);
+
+/// <summary>A latest-completed-frame channel.</summary>
+internal sealed class CpuPresentFrameChannel
+{
+    private volatile CpuPresentFrame? _current;
+    public CpuPresentFrame? Current => _current;
+    public byte[] RentBuffer(PixelSize size, int byteCount)
+    {
+        var current = _current;
+        return current is not null && current.Size == size && current.Buffer.Length == byteCount
+            ? current.Buffer
+            : new byte[byteCount];
+    }
+    public void Publish(byte[] buffer, PixelSize size) => _current = new(buffer, size);
+}
+
+/// <summary>Structured diagnostics for the interop pipeline.</summary>
+public static class GpuInteropLog
+{
+    /// <summary>Receives each diagnostic message, if set.</summary>
+    public static Action<string>? Sink;
+    public static void Write(string message) => Sink?.Invoke(message);
+}
