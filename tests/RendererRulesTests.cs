@@ -73,12 +73,13 @@ public sealed class RendererRulesTests
 
         using var held = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
-        var holder = Task.Run(() => MonoGameThreadHelper.RunGlExclusive(() => { held.Set(); release.Wait(); }));
+        var holder = new Thread(() => MonoGameThreadHelper.RunGlExclusive(() => { held.Set(); release.Wait(); }));
+        holder.Start();
         held.Wait();
         using (var hold = MonoGameThreadHelper.TryHoldGlGate())
             Assert.False(hold.Entered);
         release.Set();
-        holder.Wait();
+        holder.Join();
 
         using (var hold = MonoGameThreadHelper.TryHoldGlGate())
             Assert.True(hold.Entered);
