@@ -82,7 +82,7 @@ static const cf_callbacks cf_type_callbacks = { 0, cf_retain, CFRelease };
 const cf_callbacks *const kCFTypeDictionaryKeyCallBacks = &cf_type_callbacks;
 const cf_callbacks *const kCFTypeDictionaryValueCallBacks = &cf_type_callbacks;
 
-void *CFDictionaryCreateMutable(void *allocator, long capacity, const cf_callbacks *key_callbacks,
+void *CFDictionaryCreateMutable(void *allocator, int capacity, const cf_callbacks *key_callbacks,
                                 const cf_callbacks *value_callbacks)
 {
     cf_dictionary *dictionary = calloc(1, sizeof *dictionary);
