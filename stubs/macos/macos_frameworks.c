@@ -43,8 +43,7 @@ typedef struct {
 typedef struct {
     cf_object base;
     uint32_t id;
-    int width, height, bytes_per_element, bytes_per_row, pixel_format;
-    size_t alloc_size;
+    int bytes_per_element, bytes_per_row;
     void *memory;
 } io_surface;
 
@@ -171,16 +170,12 @@ void *IOSurfaceCreate(const cf_dictionary *properties)
     io_surface *surface = calloc(1, sizeof *surface);
     surface->base = (cf_object){ CF_SURFACE, 1 };
     surface->id = __atomic_add_fetch(&last_id, 1, __ATOMIC_ACQ_REL);
-    surface->width = width;
-    surface->height = height;
     surface->bytes_per_element = dictionary_number(properties, kIOSurfaceBytesPerElement, 4);
     surface->bytes_per_row = dictionary_number(properties, kIOSurfaceBytesPerRow,
         IOSurfaceAlignProperty(kIOSurfaceBytesPerRow, (size_t)width * surface->bytes_per_element));
-    surface->pixel_format = dictionary_number(properties, kIOSurfacePixelFormat, 0);
     size_t rows = (size_t)surface->bytes_per_row * height;
-    surface->alloc_size = dictionary_number(properties, kIOSurfaceAllocSize, rows);
-    if (surface->alloc_size < rows) surface->alloc_size = rows;
-    surface->memory = calloc(1, surface->alloc_size);
+    size_t alloc_size = dictionary_number(properties, kIOSurfaceAllocSize, rows);
+    surface->memory = calloc(1, alloc_size < rows ? rows : alloc_size);
     return surface;
 }
 
@@ -192,7 +187,7 @@ size_t IOSurfaceGetBytesPerRow(const io_surface *surface) { return surface->byte
 
 enum {
     kCGLPFAColorSize = 8, kCGLPFADepthSize = 12, kCGLPFAStencilSize = 13, kCGLPFAOpenGLProfile = 99,
-    kCGLOGLPVersion_GL3_Core = 0x3200, kCGLOGLPVersion_GL4_Core = 0x4100,
+    kCGLOGLPVersion_Legacy = 0x1000,
 };
 enum {
     kCGLNoError = 0, kCGLBadPixelFormat = 10002, kCGLBadContext = 10004, kCGLBadDisplay = 10006,
@@ -263,7 +258,7 @@ int CGLSetCurrentContext(GLXContext context)
 
 int CGLChoosePixelFormat(const int *attributes, cgl_pixel_format **pixel_format, int *count)
 {
-    int color = 24, depth = 0, stencil = 0, profile = 0;
+    int color = 24, depth = 0, stencil = 0, profile = kCGLOGLPVersion_Legacy;
     for (const int *a = attributes; *a; a++) {
         switch (*a) {
         case kCGLPFAColorSize: color = *++a; break;
@@ -295,8 +290,9 @@ int CGLChoosePixelFormat(const int *attributes, cgl_pixel_format **pixel_format,
 
     cgl_pixel_format *format = malloc(sizeof *format);
     format->configs = configs;
-    format->major = profile == kCGLOGLPVersion_GL4_Core ? 4 : profile == kCGLOGLPVersion_GL3_Core ? 3 : 2;
-    format->minor = profile == kCGLOGLPVersion_GL4_Core ? 1 : profile == kCGLOGLPVersion_GL3_Core ? 2 : 1;
+    /* A profile value carries its GL version in its top digits: 0x4100 is 4.1. */
+    format->major = profile >> 12;
+    format->minor = (profile >> 8) & 0xF;
     *pixel_format = format;
     return kCGLNoError;
 }
