@@ -192,9 +192,10 @@ public static partial class IOSurfaceInterop
     private static partial IntPtr dlopen(string path, int mode);
 
     /// <summary>
-    /// Resolves an exported framework CFString constant by name.
+    /// Resolves an exported framework CFString constant by name, or, with
+    /// <paramref name="readPointer"/> false, the address of an exported struct.
     /// </summary>
-    public static IntPtr GetCFConstant(string framework, string symbol)
+    public static IntPtr GetCFConstant(string framework, string symbol, bool readPointer = true)
     {
         // RTLD_LAZY = 1
         IntPtr handle = dlopen(framework, 1);
@@ -205,8 +206,8 @@ public static partial class IOSurfaceInterop
         if (ptr == IntPtr.Zero)
             throw new EntryPointNotFoundException($"Symbol {symbol} not found in {framework}");
 
-        // The exported symbol is a pointer to the constant.
-        return Marshal.ReadIntPtr(ptr);
+        // A CFString symbol is a pointer to the constant; a callback struct is used at its own address.
+        return readPointer ? Marshal.ReadIntPtr(ptr) : ptr;
     }
 
     // IOSurface property keys
@@ -219,10 +220,10 @@ public static partial class IOSurfaceInterop
 
     // Framework dictionary callbacks (for CFDictionaryCreateMutable)
     public static IntPtr kCFTypeDictionaryKeyCallBacks =>
-        GetCFConstant(CoreFoundationLib, "kCFTypeDictionaryKeyCallBacks");
+        GetCFConstant(CoreFoundationLib, "kCFTypeDictionaryKeyCallBacks", readPointer: false);
 
     public static IntPtr kCFTypeDictionaryValueCallBacks =>
-        GetCFConstant(CoreFoundationLib, "kCFTypeDictionaryValueCallBacks");
+        GetCFConstant(CoreFoundationLib, "kCFTypeDictionaryValueCallBacks", readPointer: false);
 
     // =================================================================
     // Convenience: Create an IOSurface with standard properties

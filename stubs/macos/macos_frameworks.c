@@ -77,9 +77,9 @@ static const void *cf_retain(const void *cf)
     return cf;
 }
 
-static const cf_callbacks cf_type_callbacks = { 0, cf_retain, CFRelease };
-const cf_callbacks *const kCFTypeDictionaryKeyCallBacks = &cf_type_callbacks;
-const cf_callbacks *const kCFTypeDictionaryValueCallBacks = &cf_type_callbacks;
+/* The callback structs are exported as structs, so a caller passes the symbol's own address. */
+const cf_callbacks kCFTypeDictionaryKeyCallBacks = { 0, cf_retain, CFRelease };
+const cf_callbacks kCFTypeDictionaryValueCallBacks = { 0, cf_retain, CFRelease };
 
 void *CFDictionaryCreateMutable(void *allocator, int capacity, const cf_callbacks *key_callbacks,
                                 const cf_callbacks *value_callbacks)
