@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Avalonia;
 using SelriDor.MonoGame;
 using Xunit;
 
@@ -95,5 +96,19 @@ public sealed class RendererRulesTests
         Assert.True(finished);
         Assert.Throws<InvalidOperationException>(() =>
             MonoGameThreadHelper.RunDeviceTeardown(() => throw new InvalidOperationException(), callerIsUiThread: false));
+    }
+
+    [Fact]
+    public void CpuPresentFrameChannel_never_hands_the_published_buffer_back_to_the_renderer()
+    {
+        var channel = new CpuPresentFrameChannel();
+        var size = new PixelSize(2, 2);
+        var first = channel.RentBuffer(size, 16);
+        channel.Publish(first, size);
+        var second = channel.RentBuffer(size, 16);
+
+        Assert.NotSame(channel.Current!.Buffer, second);
+        channel.Publish(second, size);
+        Assert.Same(first, channel.RentBuffer(size, 16));
     }
 }

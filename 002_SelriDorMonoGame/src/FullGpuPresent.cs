@@ -16,15 +16,17 @@ internal sealed record CpuPresentFrame(byte[] Buffer, PixelSize Size);
 internal sealed class CpuPresentFrameChannel
 {
     private volatile CpuPresentFrame? _current;
+    // The frame that the last Publish replaced; its buffer is the one handed out again, once.
+    private CpuPresentFrame? _retired;
     public CpuPresentFrame? Current => _current;
     public byte[] RentBuffer(PixelSize size, int byteCount)
     {
-        var current = _current;
-        return current is not null && current.Size == size && current.Buffer.Length == byteCount
-            ? current.Buffer
+        var retired = Interlocked.Exchange(ref _retired, null);
+        return retired is not null && retired.Size == size && retired.Buffer.Length == byteCount
+            ? retired.Buffer
             : new byte[byteCount];
     }
-    public void Publish(byte[] buffer, PixelSize size) => _current = new(buffer, size);
+    public void Publish(byte[] buffer, PixelSize size) => _retired = Interlocked.Exchange(ref _current, new(buffer, size));
 }
 
 /// <summary>Structured diagnostics for the interop pipeline.</summary>
