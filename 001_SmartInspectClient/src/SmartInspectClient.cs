@@ -121,16 +121,17 @@ namespace SmartInspectClient
 
                 var finished = task.Wait(1000);
 
-                if (!finished)
+                if (!finished || !task.Result)
                 {
+                    client.Dispose();
                     return false;
                 }
 
-                return task.Result;
+                return true;
             }
             catch (Exception)
             {
-
+                client.Dispose();
             }
 
             return false;
