@@ -54,7 +54,16 @@ internal sealed class IOSurfaceTexture : IDisposable
         GpuInteropLog.Write($"[IOSurfaceTexture] Created IOSurface {IOSurfaceInterop.IOSurfaceGetID(_ioSurface)}, {size.Width}x{size.Height}, bytesPerRow={IOSurfaceInterop.IOSurfaceGetBytesPerRow(_ioSurface)} " +
             $"(tight would be {size.Width * 4})");
 
-        CreateGlResources(size);
+        try
+        {
+            CreateGlResources(size);
+        }
+        catch
+        {
+            // No caller gets this object to dispose, so release what was made before rethrowing.
+            Dispose();
+            throw;
+        }
     }
 
     private void CreateGlResources(PixelSize size)
