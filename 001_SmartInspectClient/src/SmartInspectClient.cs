@@ -192,7 +192,7 @@ namespace SmartInspectClient
                         bw.Write(BitConverter.GetBytes(sessionBytes.Length));
                         bw.Write(BitConverter.GetBytes(titleBytes.Length));
                         bw.Write(BitConverter.GetBytes(hostnameBytes.Length));
-                        bw.Write(BitConverter.GetBytes((Int32)data.Length));
+                        bw.Write(BitConverter.GetBytes(data.Length));
                         bw.Write(BitConverter.GetBytes((UInt32)processId));
                         bw.Write(BitConverter.GetBytes((UInt32)threadId));
 
@@ -211,7 +211,7 @@ namespace SmartInspectClient
 
 
 
-                    _binaryWriter.Write(BitConverter.GetBytes((ushort)4));
+                    _binaryWriter.Write(BitConverter.GetBytes((ushort)PacketType.LogEntryV2));
                     _binaryWriter.Write(BitConverter.GetBytes(packet.Length));
                     _binaryWriter.Write(packet);
 
