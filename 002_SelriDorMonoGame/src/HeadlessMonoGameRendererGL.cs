@@ -62,7 +62,7 @@ public sealed class HeadlessMonoGameRendererGL : IDisposable
                     : "<no current GL context>";
                 GpuInteropLog.Write($"[HeadlessGL] Device: {adapterDesc}, ctx=0x{_cglContext:X}, " +
                               $"thread={Environment.CurrentManagedThreadId} " +
-                              $"(pool={System.Threading.Thread.CurrentThread.IsThreadPoolThread})");
+                              $"(pool={Thread.CurrentThread.IsThreadPoolThread})");
 
                 if (_cglContext == IntPtr.Zero)
                 {
@@ -110,7 +110,7 @@ public sealed class HeadlessMonoGameRendererGL : IDisposable
         // CGL-gate the whole resize region: Render() holds RenderLock +
         // GlExclusive + CGL across its draw and FBO blit and must not
         // overlap a tear-down/rebuild of the same FBO textures.
-        CglContextGate.Run(_cglContext, CglContextGate.Gate.Render, $"HeadlessGL.Resize", () =>
+        CglContextGate.Run(_cglContext, CglContextGate.Gate.Render, "HeadlessGL.Resize", () =>
         {
             MonoGameThreadHelper.RunWithRenderLock(() =>
             {
@@ -220,7 +220,7 @@ public sealed class HeadlessMonoGameRendererGL : IDisposable
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
             return;
 
-        CglContextGate.Run(_cglContext, CglContextGate.Gate.DeviceLifetime, $"HeadlessGL.Dispose", () =>
+        CglContextGate.Run(_cglContext, CglContextGate.Gate.DeviceLifetime, "HeadlessGL.Dispose", () =>
         {
             MonoGameThreadHelper.RunGlExclusive(() =>
             {
