@@ -235,11 +235,8 @@ public static partial class IOSurfaceInterop
     /// </summary>
     public static IntPtr CreateIOSurface(int width, int height)
     {
-        IntPtr keyCallbacks = kCFTypeDictionaryKeyCallBacks;
-        IntPtr valueCallbacks = kCFTypeDictionaryValueCallBacks;
-
         // Capacity 6 = one slot for each property set below.
-        IntPtr dict = CFDictionaryCreateMutable(IntPtr.Zero, 6, keyCallbacks, valueCallbacks);
+        IntPtr dict = CFDictionaryCreateMutable(IntPtr.Zero, 6, kCFTypeDictionaryKeyCallBacks, kCFTypeDictionaryValueCallBacks);
         try
         {
             // Row length must respect the surface's preferred alignment and the
