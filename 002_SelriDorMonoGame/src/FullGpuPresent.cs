@@ -1,11 +1,5 @@
 using System;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Runtime.Versioning;
 using Avalonia;
-using Avalonia.Media;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 
 namespace SelriDor.MonoGame;
 
